@@ -57,6 +57,314 @@ namespace BelsaTra.Program
 
     }
 
+    public enum ProcessType
+    {
+        ValidatePDFA,
+        SearchablePDF,
+        ConvertToPDFA,
+        ExtractText,
+        ConvertToWord
+    }
+
+    public partial class BatchMainForm : Form
+    {
+        #region Constructors
+
+        public BatchMainForm(string[] args)
+        {
+            InitializeComponent();
+            foreach (ProcessType processType in Enum.GetValues(typeof(ProcessType)))
+            {
+                this.comboBoxProcessType.Items.Add(processType);
+            }
+            this.comboBoxOcrLanguage.DisplayMember = "Name";
+            this.comboBoxOcrLanguage.Items.AddRange(new object[] {
+                new OcrComboItem { Name = "Automatic", Code = "au" },
+                new OcrComboItem { Name = "English", Code = "en" },
+                new OcrComboItem { Name = "French", Code = "fr" },
+                new OcrComboItem { Name = "German", Code = "de" },
+                new OcrComboItem { Name = "Italian", Code = "it" },
+                new OcrComboItem { Name = "Spanish", Code = "es" } });
+            this.comboBoxPdfACompliance.DisplayMember = "Name";
+            foreach (ValidationMode mode in Enum.GetValues(typeof(ValidationMode)))
+            {
+                this.comboBoxPdfACompliance.Items.Add(new PdfAComplianceComboItem(mode));
+            }
+            foreach (ReconstructionMode mode in Enum.GetValues(typeof(ReconstructionMode)))
+            {
+                this.comboBoxReconstructionMode.Items.Add(mode);
+            }
+        }
+
+        #endregion
+
+        #region Methods
+
+        private static ProcessModel NewProcessModel()
+        {
+            ProcessModel processModel = new ProcessModel();
+            processModel.Untitled = true;
+            processModel.Path = "Untitled" + ProcessFileExtension;
+            return processModel;
+        }
+
+        /// <summary>
+        /// The queue of the model that is dropped is stopped and closed, and the new model gets its own.
+        /// </summary>
+        internal void SetProcessModel(ProcessModel processModel)
+        {
+            this.CloseProcessQueue();
+            this.processModel = processModel;
+            this.processQueue = new ProcessQueue(processModel, this.app, this);
+            this.UpdateUI(processModel);
+        }
+
+        private void CloseProcessQueue()
+        {
+            if (this.processQueue != null)
+            {
+                if (this.processQueue.Running)
+                {
+                    this.processQueue.Stop();
+                }
+                this.processQueue.Close();
+                this.processQueue = null;
+            }
+        }
+
+        /// <summary>
+        /// Shows the state of the process. A model given is first shown in the option controls.
+        /// </summary>
+        internal void UpdateUI(ProcessModel shownModel)
+        {
+            if (shownModel != null)
+            {
+                this.showingModel = true;
+                this.comboBoxProcessType.SelectedItem = shownModel.ProcessType;
+                this.textBoxSourceFolder.Text = shownModel.SourceFolder;
+                this.textBoxOutputFolder.Text = shownModel.OutputFolder;
+                this.textBoxErrorFolder.Text = shownModel.ErrorFolder;
+                this.comboBoxOcrLanguage.SelectedItem = this.comboBoxOcrLanguage.Items.Cast<OcrComboItem>().FirstOrDefault(item => item.Code == shownModel.OCRLanguage);
+                this.comboBoxPdfACompliance.SelectedItem = this.comboBoxPdfACompliance.Items.Cast<PdfAComplianceComboItem>().FirstOrDefault(item => item.Mode == shownModel.PDFACompliance);
+                this.comboBoxReconstructionMode.SelectedItem = shownModel.ReconstructionMode;
+                this.checkBoxPDFASearchable.Checked = shownModel.PDFASearchable;
+                this.checkBoxVerifyOnly.Checked = shownModel.VerifyOnly;
+                this.radioButtonOptimizeSize.Checked = shownModel.OptimizeSize;
+                this.radioButtonPreserveScannedImages.Checked = shownModel.PreserveScannedImages;
+                this.radioButtonGray.Checked = shownModel.Gray;
+                this.radioButtonMono.Checked = shownModel.Mono;
+                this.numericUpDownJobTimeout.Value = shownModel.JobTimeout;
+                this.showingModel = false;
+            }
+            bool running = this.processQueue.Running;
+            this.buttonRun.Enabled = !running;
+            this.buttonStop.Enabled = running;
+            this.panelOptions.Enabled = !running;
+            this.labelQueueCount.Text = "Files in the source folder: " + this.processQueue.Count;
+            this.UpdateTitle();
+        }
+
+        private void UpdateTitle()
+        {
+            this.Text = Path.GetFileName(this.processModel.Path) + (this.processModel.Modified ? " *" : string.Empty) + " - " + this.app.ProductName;
+        }
+
+        /// <summary>
+        /// Asks before unsaved changes are dropped. True when they may be dropped.
+        /// </summary>
+        private bool ConfirmDiscard()
+        {
+            if (this.processModel == null || !this.processModel.Modified)
+            {
+                return true;
+            }
+            switch (MessageBox.Show(this, "Save the changes to " + Path.GetFileName(this.processModel.Path) + "?", this.app.ProductName, MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question))
+            {
+                case DialogResult.Yes:
+                    return this.SaveProcess(false);
+                case DialogResult.No:
+                    return true;
+                default:
+                    return false;
+            }
+        }
+
+        /// <summary>
+        /// Saves the process, through Save As when asked or when it is untitled. False when cancelled.
+        /// </summary>
+        private bool SaveProcess(bool saveAs)
+        {
+            if (saveAs || this.processModel.Untitled)
+            {
+                using (SaveFileDialog dialog = new SaveFileDialog())
+                {
+                    dialog.Filter = ProcessFileFilter;
+                    dialog.DefaultExt = ProcessFileExtension;
+                    dialog.FileName = Path.GetFileName(this.processModel.Path);
+                    if (dialog.ShowDialog(this) != DialogResult.OK)
+                    {
+                        return false;
+                    }
+                    this.processModel.Path = dialog.FileName;
+                    this.processModel.Untitled = false;
+                }
+            }
+            this.processModel.Save();
+            this.UpdateUI(null);
+            return true;
+        }
+
+        #endregion
+
+        #region Event handlers
+
+        private void BatchMainForm_Load(object sender, EventArgs e)
+        {
+            // The queue is made once the handle exists, as status updates from its timers are
+            // posted to the window.
+            if (MacroEngine.IsActive && MacroEngine.AutoExec != null)
+            {
+                this.SetProcessModel(ProcessModel.Load(MacroEngine.AutoExec));
+                this.buttonRun_Click(this, EventArgs.Empty);
+            }
+            else
+            {
+                this.SetProcessModel(NewProcessModel());
+            }
+        }
+
+        private void BatchMainForm_FormClosing(object sender, FormClosingEventArgs e)
+        {
+            if (!this.ConfirmDiscard())
+            {
+                e.Cancel = true;
+                return;
+            }
+            this.CloseProcessQueue();
+        }
+
+        private void Option_Changed(object sender, EventArgs e)
+        {
+            if (this.showingModel || this.processModel == null)
+            {
+                return;
+            }
+            this.processModel.ProcessType = (ProcessType)this.comboBoxProcessType.SelectedItem;
+            this.processModel.SourceFolder = this.textBoxSourceFolder.Text;
+            this.processModel.OutputFolder = this.textBoxOutputFolder.Text;
+            this.processModel.ErrorFolder = this.textBoxErrorFolder.Text;
+            OcrComboItem ocrItem = this.comboBoxOcrLanguage.SelectedItem as OcrComboItem;
+            if (ocrItem != null)
+            {
+                this.processModel.OCRLanguage = ocrItem.Code;
+            }
+            this.processModel.PDFACompliance = ((PdfAComplianceComboItem)this.comboBoxPdfACompliance.SelectedItem).Mode;
+            this.processModel.ReconstructionMode = (ReconstructionMode)this.comboBoxReconstructionMode.SelectedItem;
+            this.processModel.PDFASearchable = this.checkBoxPDFASearchable.Checked;
+            this.processModel.VerifyOnly = this.checkBoxVerifyOnly.Checked;
+            this.processModel.OptimizeSize = this.radioButtonOptimizeSize.Checked;
+            this.processModel.PreserveScannedImages = this.radioButtonPreserveScannedImages.Checked;
+            this.processModel.Gray = this.radioButtonGray.Checked;
+            this.processModel.Mono = this.radioButtonMono.Checked;
+            this.processModel.JobTimeout = (int)this.numericUpDownJobTimeout.Value;
+            this.processModel.Modified = true;
+            this.UpdateTitle();
+        }
+
+        private void buttonFolder_Click(object sender, EventArgs e)
+        {
+            TextBox textBox = (TextBox)((Button)sender).Tag;
+            using (FolderBrowserDialog dialog = new FolderBrowserDialog())
+            {
+                dialog.SelectedPath = textBox.Text;
+                if (dialog.ShowDialog(this) == DialogResult.OK)
+                {
+                    textBox.Text = dialog.SelectedPath;
+                }
+            }
+        }
+
+        private void buttonRun_Click(object sender, EventArgs e)
+        {
+            foreach (string folder in new string[] { this.processModel.SourceFolder, this.processModel.OutputFolder, this.processModel.ErrorFolder })
+            {
+                if (String.IsNullOrEmpty(folder) || !Directory.Exists(folder))
+                {
+                    MessageBox.Show(this, "Choose a source, an output and an error folder that exist.", this.app.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    return;
+                }
+            }
+            this.processQueue.Run();
+            this.UpdateUI(null);
+        }
+
+        private void buttonStop_Click(object sender, EventArgs e)
+        {
+            this.processQueue.Stop();
+            this.UpdateUI(null);
+        }
+
+        private void buttonResetStatistics_Click(object sender, EventArgs e)
+        {
+            this.processQueue.ResetStatistics();
+        }
+
+        private void newToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            if (this.ConfirmDiscard())
+            {
+                this.SetProcessModel(NewProcessModel());
+            }
+        }
+
+        private void openToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            if (!this.ConfirmDiscard())
+            {
+                return;
+            }
+            using (OpenFileDialog dialog = new OpenFileDialog())
+            {
+                dialog.Filter = ProcessFileFilter;
+                if (dialog.ShowDialog(this) == DialogResult.OK)
+                {
+                    this.SetProcessModel(ProcessModel.Load(dialog.FileName));
+                }
+            }
+        }
+
+        private void saveToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            this.SaveProcess(false);
+        }
+
+        private void saveAsToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            this.SaveProcess(true);
+        }
+
+        private void exitToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            this.Close();
+        }
+
+        #endregion
+
+        #region Data
+
+        private const string ProcessFileExtension = ".sdam";
+        private const string ProcessFileFilter = "Process files (*.sdam)|*.sdam";
+
+        private BelsaTra.App.Application app = BelsaTra.App.Application.Instance;
+        internal ProcessModel processModel;
+        internal ProcessQueue processQueue;
+
+        // Set while a model is shown in the controls, so that their change events do not mark it Modified.
+        private bool showingModel;
+
+        #endregion
+    }
+
     static class Program
     {
         private static System.Threading.Mutex myMutex;
