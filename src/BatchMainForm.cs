@@ -111,7 +111,7 @@ namespace BelsaTra.Program
         /// <summary>
         /// The queue of the model that is dropped is stopped and closed, and the new model gets its own.
         /// </summary>
-        internal void SetProcessModel(ProcessModel processModel)
+        private void SetProcessModel(ProcessModel processModel)
         {
             this.CloseProcessQueue();
             this.processModel = processModel;
