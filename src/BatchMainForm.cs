@@ -824,9 +824,14 @@ namespace BelsaTra.Program
             foreach (string outputPath in jobEnvelope.OutputPaths)
             {
                 // The error copies of outputs are also named after the source, so a .log output
-                // would overwrite the status log written just above.
+                // would overwrite the status log written just above. An output with the source's
+                // own extension is named .output before it, to keep the copied original.
                 string outputPath2 = Path.Combine(errorFolder, Path.GetFileName(jobEnvelope.SourcePath));
                 outputPath2 = Path.ChangeExtension(outputPath2, Path.GetExtension(outputPath));
+                if (String.Equals(Path.GetExtension(outputPath), Path.GetExtension(jobEnvelope.SourcePath), StringComparison.OrdinalIgnoreCase))
+                {
+                    outputPath2 = Path.ChangeExtension(outputPath2, ".output" + Path.GetExtension(outputPath));
+                }
                 File.Copy(outputPath, outputPath2, true);
                 File.SetAttributes(outputPath2, System.IO.FileAttributes.Normal);
             }
@@ -1105,6 +1110,16 @@ namespace BelsaTra.Program
 
             theQueue = new ConcurrentQueue<string>();
 
+            // The watcher and timer of an earlier run are released.
+            if (_fileWatcher != null)
+            {
+                _fileWatcher.Dispose();
+            }
+            if (queueTimer != null)
+            {
+                queueTimer.Close();
+            }
+
             // The buffer is set to 64 KB, the largest size the platform accepts. A burst of
             // creations beyond it drops events.
             _fileWatcher = new FileSystemWatcher(processModel.SourceFolder);
@@ -1150,18 +1165,26 @@ namespace BelsaTra.Program
                     if (!string.IsNullOrEmpty(theFile))
                     {
                         Logging.Instance.WriteLine("Queue timer processing: " + theFile);
-                        // Waits in 500 ms steps until the file can be opened exclusively. There is
-                        // no upper bound, so a file that stays locked holds up the whole queue on
-                        // this timer thread.
-                        while (!IsFileReady(theFile))
+                        // A failure is logged and the drain goes on, so the timer is enabled again.
+                        try
                         {
-                            System.Threading.Thread.Sleep(500);
+                            // Waits in 500 ms steps until the file can be opened exclusively, or
+                            // is gone. There is no upper bound, so a file that stays locked holds
+                            // up the whole queue on this timer thread.
+                            while (File.Exists(theFile) && !IsFileReady(theFile))
+                            {
+                                System.Threading.Thread.Sleep(500);
+                            }
+                            if (!theFile.Contains("testfile42random424242.4242"))
+                            {
+                                File.SetAttributes(theFile, System.IO.FileAttributes.Normal);
+                                this.SubmitJob(theFile);
+                                this.UpdateStatus();
+                            }
                         }
-                        if (!theFile.Contains("testfile42random424242.4242"))
+                        catch (Exception ex)
                         {
-                            File.SetAttributes(theFile, System.IO.FileAttributes.Normal);
-                            this.SubmitJob(theFile);
-                            this.UpdateStatus();
+                            Logging.Instance.WriteLine("Queue timer failed: " + theFile + "\t" + ex.Message);
                         }
                     }
                     else

@@ -88,6 +88,9 @@ namespace BelsaTra.Tests
             {
                 window.Run(ProcessType.ConvertToWord);
                 Assert.Equal("Watching the source folder", window.Get(() => window.Form.labelFileWatcherStatus.Text));
+                // A file gone before the queue timer reaches it must not hold up the queue.
+                File.WriteAllText(window.Source("gone.tmp"), string.Empty);
+                File.Delete(window.Source("gone.tmp"));
                 MainWindow.WritePdf(window.Source("late.pdf"), "Late page");
                 MainWindow.WaitFor(() => !File.Exists(window.Source("late.pdf")));
                 string rtf = File.ReadAllText(window.Output("late.rtf"));
