@@ -847,9 +847,9 @@ namespace BelsaTra.Program
 
         private void ProcessToOutput(JobEnvelope jobEnvelope)
         {
-            ValidatePdfAJobEnvelope vJobEnvelope = jobEnvelope as ValidatePdfAJobEnvelope;
-            ToPdfAJobEnvelope cJobEnvelope = jobEnvelope as ToPdfAJobEnvelope;
-            ToSearchablePdfAJobEnvelope cS2jobEnvelope = jobEnvelope as ToSearchablePdfAJobEnvelope;
+            ValidatePdfAJobEnvelope validateJobEnvelope = jobEnvelope as ValidatePdfAJobEnvelope;
+            ToPdfAJobEnvelope pdfAJobEnvelope = jobEnvelope as ToPdfAJobEnvelope;
+            ToSearchablePdfAJobEnvelope searchablePdfAJobEnvelope = jobEnvelope as ToSearchablePdfAJobEnvelope;
 
             string outputFolder = processModel.OutputFolder;
             string rootFolder = processModel.SourceFolder;
@@ -857,7 +857,7 @@ namespace BelsaTra.Program
             string note = "Output";
             // A validation job that finished but did not pass PDF/A goes to the error folder. The
             // log records it as "Error" even though the job status is Success.
-            if (vJobEnvelope != null && vJobEnvelope.PdfAStatus != PdfAConversionStatus.Success)
+            if (validateJobEnvelope != null && validateJobEnvelope.PdfAStatus != PdfAConversionStatus.Success)
             {
                 outputFolder = processModel.ErrorFolder;
                 note = "Error";
@@ -882,22 +882,22 @@ namespace BelsaTra.Program
             }
             string status = string.Empty;
 
-            if (vJobEnvelope != null)
+            if (validateJobEnvelope != null)
             {
-                status = "\t" + vJobEnvelope.PdfAStatus.ToString();
+                status = "\t" + validateJobEnvelope.PdfAStatus.ToString();
             }
-            if (cJobEnvelope != null)
+            if (pdfAJobEnvelope != null)
             {
-                status = "\t" + cJobEnvelope.PdfAStatus.ToString();
+                status = "\t" + pdfAJobEnvelope.PdfAStatus.ToString();
             }
-            if (cS2jobEnvelope != null)
+            if (searchablePdfAJobEnvelope != null)
             {
-                status = "\t" + cS2jobEnvelope.PdfAStatus.ToString();
+                status = "\t" + searchablePdfAJobEnvelope.PdfAStatus.ToString();
             }
 
             // Only validation copies the original alongside its results, because validation
             // produces no converted document of its own.
-            if (vJobEnvelope != null)
+            if (validateJobEnvelope != null)
             {
                 string outputFile = Path.Combine(outputFolder, Path.GetFileName(jobEnvelope.SourcePath));
                 File.Copy(jobEnvelope.SourcePath, outputFile, true);
@@ -913,11 +913,11 @@ namespace BelsaTra.Program
                 // copied.
                 if (extension == ".xml" && jobEnvelope.Status == JobStatus.Success && !
                     (
-                        ((vJobEnvelope != null) && (vJobEnvelope.PdfAStatus != PdfAConversionStatus.Success)) ||
-                        ((cJobEnvelope != null) && (cJobEnvelope.PdfAStatus != PdfAConversionStatus.Success) && 
-                          (cJobEnvelope.PdfAStatus != PdfAConversionStatus.NotConforming)) ||
-                        ((cS2jobEnvelope != null) && (cS2jobEnvelope.PdfAStatus != PdfAConversionStatus.Success) &&
-                          (cS2jobEnvelope.PdfAStatus != PdfAConversionStatus.NotConforming))
+                        ((validateJobEnvelope != null) && (validateJobEnvelope.PdfAStatus != PdfAConversionStatus.Success)) ||
+                        ((pdfAJobEnvelope != null) && (pdfAJobEnvelope.PdfAStatus != PdfAConversionStatus.Success) && 
+                          (pdfAJobEnvelope.PdfAStatus != PdfAConversionStatus.NotConforming)) ||
+                        ((searchablePdfAJobEnvelope != null) && (searchablePdfAJobEnvelope.PdfAStatus != PdfAConversionStatus.Success) &&
+                          (searchablePdfAJobEnvelope.PdfAStatus != PdfAConversionStatus.NotConforming))
                     )
                 )
                 {
@@ -1012,52 +1012,52 @@ namespace BelsaTra.Program
                     {
                         if (this.processModel.PDFASearchable)
                         {
-                            ToSearchablePdfAJobEnvelope cS2jobEnvelope = new ToSearchablePdfAJobEnvelope();
-                            cS2jobEnvelope.OcrLanguage = this.processModel.OCRLanguage;
-                            cS2jobEnvelope.ValidationMode = this.processModel.PDFACompliance;
+                            ToSearchablePdfAJobEnvelope searchablePdfAJobEnvelope = new ToSearchablePdfAJobEnvelope();
+                            searchablePdfAJobEnvelope.OcrLanguage = this.processModel.OCRLanguage;
+                            searchablePdfAJobEnvelope.ValidationMode = this.processModel.PDFACompliance;
                             if (this.processModel.OptimizeSize)
                             {
-                                cS2jobEnvelope.OcrImageCompression = ImageCompression.Color;
+                                searchablePdfAJobEnvelope.OcrImageCompression = ImageCompression.Color;
                             }
                             else if (this.processModel.Gray)
                             {
-                                cS2jobEnvelope.OcrImageCompression = ImageCompression.Gray;
+                                searchablePdfAJobEnvelope.OcrImageCompression = ImageCompression.Gray;
                             }
                             else if (this.processModel.Mono)
                             {
-                                cS2jobEnvelope.OcrImageCompression = ImageCompression.Monochrome;
+                                searchablePdfAJobEnvelope.OcrImageCompression = ImageCompression.Monochrome;
                             }
                             else
                             {
-                                cS2jobEnvelope.OcrImageCompression = ImageCompression.PreserveOriginal;
+                                searchablePdfAJobEnvelope.OcrImageCompression = ImageCompression.PreserveOriginal;
                             }
-                            cS2jobEnvelope.TextWatermark = GetTrialTextWatermark();
-                            jobEnvelope = cS2jobEnvelope;
+                            searchablePdfAJobEnvelope.TextWatermark = GetTrialTextWatermark();
+                            jobEnvelope = searchablePdfAJobEnvelope;
                         }
                         else
                         {
-                            ToPdfAJobEnvelope cJobEnvelope = new ToPdfAJobEnvelope();
-                            cJobEnvelope.ValidationMode = this.processModel.PDFACompliance;
-                            cJobEnvelope.TextWatermark = GetTrialTextWatermark();
-                            jobEnvelope = cJobEnvelope;
+                            ToPdfAJobEnvelope pdfAJobEnvelope = new ToPdfAJobEnvelope();
+                            pdfAJobEnvelope.ValidationMode = this.processModel.PDFACompliance;
+                            pdfAJobEnvelope.TextWatermark = GetTrialTextWatermark();
+                            jobEnvelope = pdfAJobEnvelope;
                         }
                         break;
                     }
                 case ProcessType.ExtractText:
                     {
-                        ToTextJobEnvelope cTextJobEnvelope = new ToTextJobEnvelope();
-                        cTextJobEnvelope.OcrLanguage = this.processModel.OCRLanguage;
+                        ToTextJobEnvelope textJobEnvelope = new ToTextJobEnvelope();
+                        textJobEnvelope.OcrLanguage = this.processModel.OCRLanguage;
                         // For text and Word output, PDFASearchable is used as the switch between
                         // automatic OCR and no OCR.
                         if (this.processModel.PDFASearchable)
                         {
-                            cTextJobEnvelope.OcrMode = TextRecovery.AutoDetect;
+                            textJobEnvelope.OcrMode = TextRecovery.AutoDetect;
                         }
                         else
                         {
-                            cTextJobEnvelope.OcrMode = TextRecovery.None;
+                            textJobEnvelope.OcrMode = TextRecovery.None;
                         }
-                        jobEnvelope = cTextJobEnvelope;
+                        jobEnvelope = textJobEnvelope;
                         break;
                     }
                 case ProcessType.ConvertToWord:
