@@ -826,14 +826,14 @@ namespace BelsaTra.Program
                 // The error copies of outputs are also named after the source, so a .log output
                 // would overwrite the status log written just above. An output with the source's
                 // own extension is named .output before it, to keep the copied original.
-                string outputPath2 = Path.Combine(errorFolder, Path.GetFileName(jobEnvelope.SourcePath));
-                outputPath2 = Path.ChangeExtension(outputPath2, Path.GetExtension(outputPath));
+                string errorOutputPath = Path.Combine(errorFolder, Path.GetFileName(jobEnvelope.SourcePath));
+                errorOutputPath = Path.ChangeExtension(errorOutputPath, Path.GetExtension(outputPath));
                 if (String.Equals(Path.GetExtension(outputPath), Path.GetExtension(jobEnvelope.SourcePath), StringComparison.OrdinalIgnoreCase))
                 {
-                    outputPath2 = Path.ChangeExtension(outputPath2, ".output" + Path.GetExtension(outputPath));
+                    errorOutputPath = Path.ChangeExtension(errorOutputPath, ".output" + Path.GetExtension(outputPath));
                 }
-                File.Copy(outputPath, outputPath2, true);
-                File.SetAttributes(outputPath2, System.IO.FileAttributes.Normal);
+                File.Copy(outputPath, errorOutputPath, true);
+                File.SetAttributes(errorOutputPath, System.IO.FileAttributes.Normal);
             }
 
             string sourceFilePath = Path.Combine(rootFolder, Path.GetFileName(jobEnvelope.SourcePath));
