@@ -375,7 +375,7 @@ namespace BelsaTra.Program
         [STAThread]
         static void Main(string[] args)
         {
-            bool alreadyRunning = false;
+            bool mutexMissing = false;
 
             // Now create the Mutex
             Capabilities capabilities = new Capabilities();
@@ -388,11 +388,11 @@ namespace BelsaTra.Program
             // The named mutex does not exist so create it
             catch (System.Threading.WaitHandleCannotBeOpenedException ex)
             {
-                alreadyRunning = true;
+                mutexMissing = true;
             }
             finally
             {
-                if (alreadyRunning == true)
+                if (mutexMissing == true)
                 {
                     myMutex = new System.Threading.Mutex(false, mutexName);
                 }
