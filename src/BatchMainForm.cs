@@ -686,8 +686,7 @@ namespace BelsaTra.Program
                     {
                         listViewItem.Text = Path.GetFileName(stat.CurrentPath);
                         TimeSpan span = DateTime.Now - stat.CurrentStartTime;
-                        string seconds = GetElapsedTimeString(span);
-                        listViewItem.SubItems[1].Text = seconds;
+                        listViewItem.SubItems[1].Text = GetElapsedTimeString(span);
                         worker++;
                     }
                 }
@@ -1088,7 +1087,7 @@ namespace BelsaTra.Program
         public void Run()
         {
             this.Running = true;
-            Logging.Instance.WriteLine("Run Process\t" + processModel.Path.ToString());
+            Logging.Instance.WriteLine("Run Process\t" + processModel.Path);
             Logging.Instance.WriteLine("Option ProcessType\t" + processModel.ProcessType.ToString());
             Logging.Instance.WriteLine("Option PDFACompliance\t" + processModel.PDFACompliance.ToString());
             Logging.Instance.WriteLine("Option OptimizeSize\t" + processModel.OptimizeSize);
@@ -1145,7 +1144,7 @@ namespace BelsaTra.Program
 
             form.labelFileWatcherStatus.Text = SharedResources.ProcessRunning;
 
-            Logging.Instance.WriteLine(SharedResources.RunningProcess + "\t" + processModel.Path.ToString());
+            Logging.Instance.WriteLine(SharedResources.RunningProcess + "\t" + processModel.Path);
         }
 
         void queueTimer_Elapsed(object sender, ElapsedEventArgs e)
@@ -1202,7 +1201,7 @@ namespace BelsaTra.Program
 
         public void Stop()
         {
-            Logging.Instance.WriteLine(SharedResources.StoppingProcess + "\t" + processModel.Path.ToString());
+            Logging.Instance.WriteLine(SharedResources.StoppingProcess + "\t" + processModel.Path);
             this.Running = false;
             // Stops intake first, then drops queued jobs, then waits for the running jobs. Their
             // completions are still routed to output or error.
@@ -1212,7 +1211,7 @@ namespace BelsaTra.Program
             this.jobProcessor.ClearRemainingQueue();
             this.jobProcessor.WaitTillComplete();
             form.labelFileWatcherStatus.Text = SharedResources.ProcessPaused;
-            Logging.Instance.WriteLine(SharedResources.StoppedProcess + "\t" + processModel.Path.ToString());
+            Logging.Instance.WriteLine(SharedResources.StoppedProcess + "\t" + processModel.Path);
         }
 
         #endregion
